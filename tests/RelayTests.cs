@@ -1,5 +1,4 @@
 using System;
-using System.Text.RegularExpressions;
 using TLink.Core;
 using Xunit;
 
