@@ -84,10 +84,10 @@ namespace TLink.Core
                 if (r.MessageType == WebSocketMessageType.Close) return;
                 message.Write(buffer, 0, r.Count);
                 if (!r.EndOfMessage) continue;
-                string text = Encoding.UTF8.GetString(message.ToArray());
+                byte[] data = message.ToArray();
                 message.SetLength(0);
                 if (r.MessageType != WebSocketMessageType.Text) continue;
-                var m = Json.Parse(text);
+                var m = Json.Parse(Encoding.UTF8.GetString(data));
                 if (Json.Str(m, "t") == "id")
                 {
                     Raise(IdAssigned, Json.Str(m, "id"));

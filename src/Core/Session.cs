@@ -80,7 +80,7 @@ namespace TLink.Core
                     if (Volatile.Read(ref _unacked) < 2)
                     {
                         var screens = Screen.AllScreens;
-                        int i = _screen < screens.Length ? _screen : 0;
+                        int i = SharedIndex(screens);
                         var b = screens[i].Bounds;
                         byte[] jpeg = Capture(b, _quality);
                         if (_refresh || last == null || !jpeg.SequenceEqual(last))
@@ -99,6 +99,12 @@ namespace TLink.Core
                 int rest = 100 - (int)clock.ElapsedMilliseconds;
                 if (rest > 0) Thread.Sleep(rest);
             }
+        }
+
+        // The shared screen, or the first one when screens were removed since it was chosen.
+        int SharedIndex(Screen[] screens)
+        {
+            return _screen < screens.Length ? _screen : 0;
         }
 
         static readonly ImageCodecInfo JpegCodec =
@@ -129,7 +135,7 @@ namespace TLink.Core
                         break;
                     case "mm":
                         var s = Screen.AllScreens;
-                        var b = s[_screen < s.Length ? _screen : 0].Bounds;
+                        var b = s[SharedIndex(s)].Bounds;
                         Cursor.Position = new Point(b.X + Num(m, "x"), b.Y + Num(m, "y"));
                         break;
                     case "md": Button(Num(m, "b"), true); break;

@@ -59,10 +59,13 @@ async Task ServeProgram(Peer prog, string address)
         return;
     }
     var keys = keysByAddress.GetOrAdd(address, _ => new HashSet<string>());
+    bool refused;
     lock (keys)
-        if (!keys.Contains(key) && limit > 0 && keys.Count >= limit) key = "";
-        else keys.Add(key);
-    if (key.Length == 0)
+    {
+        refused = !keys.Contains(key) && limit > 0 && keys.Count >= limit;
+        if (!refused) keys.Add(key);
+    }
+    if (refused)
     {
         await prog.Close("limite");
         return;
