@@ -3,16 +3,10 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Security.Principal;
-using System.Net.WebSockets;
-using System.Threading;
-using System.Web;
 using System.Windows;
-using System.Windows.Interop;
 using System.Windows.Media;
-using WinForms = System.Windows.Forms;
 using System.Windows.Threading;
 using TLink.Core;
 
